@@ -66,9 +66,7 @@ namespace Lib
 				}
 				else
 				{
-                    // Truncate needs the file to exist already; a missing file throws here rather
-                    // than being created.
-                    LogStream = new FileStream(aFileName, FileMode.Truncate, FileAccess.ReadWrite, FileShare.ReadWrite);
+                    LogStream = new FileStream(aFileName, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
 				}
             }
 
@@ -263,8 +261,10 @@ namespace Lib
 
         public void Close()
         {
-            // Closes the shared stream, which stops file output for every Logger.
+            // Closes the shared stream, which stops file output for every Logger; a later file
+            // Logger then opens its own file.
             LogStream.Close();
+            LogStream = null;
         }
     }
 }

@@ -82,7 +82,7 @@ namespace Tests
         }
 
         [Fact]
-        public void FileAppendsOneLineOfOneByteACharEachRecord()
+        public void FileAppendsOrStartsFreshOneLineOfOneByteACharEachRecord()
         {
             File.WriteAllText(mPath, "old\n");
             Logger logger = new Logger(mPath, Logger.DEBG, false);
@@ -95,6 +95,16 @@ namespace Tests
             Assert.Matches(Line("Warn", "caf\u00e9 A"), lines[1]);
             Assert.Equal("", lines[2]);
             Assert.Empty(mOut.ToString());
+
+            // Fresh mode replaces what the file held, and creates a missing file.
+            logger.Close();
+            logger = new Logger(mPath, Logger.DEBG, false, false);
+            logger.Log(Logger.INFO, "fresh");
+            Assert.Matches(Line("Info", "fresh"), FileText().TrimEnd('\n'));
+            logger.Close();
+            File.Delete(mPath);
+            new Logger(mPath, Logger.DEBG, false, false).Log(Logger.INFO, "created");
+            Assert.Matches(Line("Info", "created"), FileText().TrimEnd('\n'));
         }
 
         [Fact]
@@ -168,6 +178,7 @@ namespace Tests
         [Fact]
         public void CloseKeepsEveryRecordAndFreesTheFile()
         {
+            Logger console = new Logger(Logger.DEBG);
             Logger logger = new Logger(mPath, Logger.DEBG, false, true);
             logger.Log(Logger.INFO, "one");
             logger.Log(Logger.INFO, "two");
@@ -179,6 +190,16 @@ namespace Tests
             String[] lines = File.ReadAllText(mPath).Split('\n');
             Assert.Matches(Line("Info", "one"), lines[0]);
             Assert.Matches(Line("Info", "two"), lines[1]);
+
+            // Other Loggers go on, and a later file Logger opens its own file.
+            console.Log(Logger.INFO, "after");
+            Assert.Matches(Line("Info", "after"), ConsoleLines().Last());
+            String other = mPath + ".2";
+            Logger next = new Logger(other, Logger.DEBG, false);
+            next.Log(Logger.INFO, "other");
+            next.Close();
+            Assert.Matches(Line("Info", "other"), File.ReadAllText(other).TrimEnd('\n'));
+            File.Delete(other);
         }
 
         [Fact]
