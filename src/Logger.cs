@@ -34,9 +34,6 @@ namespace Lib
 
         public Logger(int aLevel)
         {
-            // Clears the shared stream for all instances, not just this one, so file output from
-            // other loggers stops.
-            LogStream = null;
             LogLevel = aLevel;
             LogConsole = true;
         }

@@ -178,8 +178,8 @@ namespace Tests
         [Fact]
         public void CloseKeepsEveryRecordAndFreesTheFile()
         {
-            Logger console = new Logger(Logger.DEBG);
             Logger logger = new Logger(mPath, Logger.DEBG, false, true);
+            Logger console = new Logger(Logger.DEBG);
             logger.Log(Logger.INFO, "one");
             logger.Log(Logger.INFO, "two");
             logger.Close();
