@@ -258,9 +258,12 @@ namespace Lib
 
         public void Close()
         {
-            // Closes the shared stream, which stops file output for every Logger; a later file
-            // Logger then opens its own file.
-            LogStream.Close();
+            // Closes the shared stream, if one is open, which stops file output for every Logger;
+            // a later file Logger then opens its own file.
+            if (LogStream != null)
+            {
+                LogStream.Close();
+            }
             LogStream = null;
         }
     }

@@ -183,6 +183,7 @@ namespace Tests
             logger.Log(Logger.INFO, "one");
             logger.Log(Logger.INFO, "two");
             logger.Close();
+            console.Close();
 
             using (FileStream alone = new FileStream(mPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
             {
