@@ -235,7 +235,8 @@ namespace Lib
 			// TargetSite is null when the method is unknown, and concatenation then leaves nothing
 			// after the comma.
 			PerLine(aThread, aModule, aEx.Source + ", " + aEx.TargetSite);
-			PerLine(aThread, aModule, aEx.StackTrace);
+			// StackTrace is null for an exception that was never thrown.
+			PerLine(aThread, aModule, aEx.StackTrace ?? "");
 		}
 
         public void PerLine(String aThread, String aModule, String aMsg)
