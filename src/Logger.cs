@@ -94,27 +94,27 @@ namespace Lib
             String logEror = "Eror";
             String logInfo = "Info";
             String logWarn = "Warn";
-            String aS = "";
+            String text = "";
 
             switch (aLevel)
             {
             	case NONE: 
-            		aS = logNone;
+            		text = logNone;
 				break;
             	case EROR:
-            		aS = logEror;
+            		text = logEror;
 				break;
             	case INFO:
-            		aS = logInfo;
+            		text = logInfo;
 				break;
             	case WARN:
-            		aS = logWarn;
+            		text = logWarn;
 				break;
             	case DEBG:
-            		aS = "Debg";
+            		text = "Debg";
 				break;
 			}
-            return aS;
+            return text;
         }
 
         public void Log(int aLevel, String aMsg)
@@ -124,8 +124,8 @@ namespace Lib
 
         public void Log(int aLevel, string aModule, string aMsg)
         {
-            String aS = "(" + aModule + ") " + aMsg; 
-            Log("", aLevel, aS);
+            String moduleMsg = "(" + aModule + ") " + aMsg; 
+            Log("", aLevel, moduleMsg);
         }
 
         public void Log(String aThread, int aLevel, String aMsg)
@@ -134,30 +134,30 @@ namespace Lib
             // LogLevel; NONE messages always pass.
             if (aLevel <= LogLevel)
             {
-            		String aT = DateTime.Now.ToString(LogDateFormat); 
-            		String aS = LevelText(aLevel);
-            		String aU =  "(" + aS + ")";
-            		String aV = "[" + aThread + "]";
-            		String aL = "";
+            		String time = DateTime.Now.ToString(LogDateFormat); 
+            		String levelText = LevelText(aLevel);
+            		String levelTag =  "(" + levelText + ")";
+            		String threadTag = "[" + aThread + "]";
+            		String line = "";
                 if (aThread != "")
                 {
-                		aL = aT + " " + aU + " " + aV + " " + aMsg;
+                		line = time + " " + levelTag + " " + threadTag + " " + aMsg;
                 }
                 else
                 {
-                		aL =  aT + " "  + aU + " " + aMsg;
+                		line =  time + " "  + levelTag + " " + aMsg;
                 }
             		
                 if (LogConsole == true)
                 {
-                		Console.WriteLine(aL);
+                		Console.WriteLine(line);
                 }
                 
                 if (LogStream != null)
                 {
                 		// ToByteArray appends a newline, so the count is the text length plus one;
                 		// each record is one line ending in 0x0A.
-                		LogStream.Write(ToByteArray(aL), 0, aL.ToCharArray().Length + 1);
+                		LogStream.Write(ToByteArray(line), 0, line.ToCharArray().Length + 1);
                 		LogStream.Flush();
                 }
                 
@@ -181,9 +181,9 @@ namespace Lib
                    				+ ", trim down to " + Convert.ToString(DgvMaxSize - DgvDeleteSize));                   			
                    		}
 
-						String[] rx = new String[1];
-						rx[0] = aL;
-                    	DgvLog.Rows.Add(rx);
+						String[] row = new String[1];
+						row[0] = line;
+                    	DgvLog.Rows.Add(row);
                     	// The current cell moves to the newest row so the table scrolls to the
                     	// end.
                     	if (DgvLog.Rows.Count >= 2)
@@ -205,18 +205,18 @@ namespace Lib
 
         public byte[] ToByteArray(String aString)
         {
-            byte[] s1 = new byte[aString.Length + 1];
+            byte[] bytes = new byte[aString.Length + 1];
 
             for (int i = 0; i < aString.Length; i++)
             {
                 // Each char is cut to its low byte, so only characters below 256 come out
                 // unchanged; others lose their high byte.
-                s1[i] = unchecked((byte)aString[i]);
+                bytes[i] = unchecked((byte)aString[i]);
             }
 
-            s1[aString.Length] = 0x0A;
+            bytes[aString.Length] = 0x0A;
 
-            return s1;
+            return bytes;
         }
 
         public void Log(Exception aEx)
@@ -243,16 +243,16 @@ namespace Lib
         {
             // Splits on newline only, so each carriage return stays at the end of its line; every
             // piece is logged as an error.
-            String[] aS = aMsg.Split('\n');
-            foreach (String b in aS)
+            String[] lines = aMsg.Split('\n');
+            foreach (String line in lines)
             {
             	if (aModule.Equals(""))
             	{
-                	Log(aThread, Logger.EROR, b);
+                	Log(aThread, Logger.EROR, line);
             	}
             	else
             	{
-                	Log(aThread, Logger.EROR, "(" + aModule + ") " + b);
+                	Log(aThread, Logger.EROR, "(" + aModule + ") " + line);
             	}
             }
         }
