@@ -90,25 +90,21 @@ namespace Lib
 
         public String LevelText(int aLevel)
         {
-            String logNone = "None ";
-            String logEror = "Eror";
-            String logInfo = "Info";
-            String logWarn = "Warn";
             String text = "";
 
             switch (aLevel)
             {
             	case NONE: 
-            		text = logNone;
+            		text = "None ";
 				break;
             	case EROR:
-            		text = logEror;
+            		text = "Eror";
 				break;
             	case INFO:
-            		text = logInfo;
+            		text = "Info";
 				break;
             	case WARN:
-            		text = logWarn;
+            		text = "Warn";
 				break;
             	case DEBG:
             		text = "Debg";
@@ -157,7 +153,7 @@ namespace Lib
                 {
                 		// ToByteArray appends a newline, so the count is the text length plus one;
                 		// each record is one line ending in 0x0A.
-                		LogStream.Write(ToByteArray(line), 0, line.ToCharArray().Length + 1);
+                		LogStream.Write(ToByteArray(line), 0, line.Length + 1);
                 		LogStream.Flush();
                 }
                 
@@ -181,9 +177,7 @@ namespace Lib
                    				+ ", trim down to " + Convert.ToString(DgvMaxSize - DgvDeleteSize));                   			
                    		}
 
-						String[] row = new String[1];
-						row[0] = line;
-                    	DgvLog.Rows.Add(row);
+                    	DgvLog.Rows.Add(line);
                     	// The current cell moves to the newest row so the table scrolls to the
                     	// end.
                     	if (DgvLog.Rows.Count >= 2)
